@@ -138,7 +138,7 @@ namespace AutoUpdater
         public MainWindow()
         {
             InitializeComponent();
-            DownloadUpdate();
+            CheckUpdate();
         }
     }
 }
