@@ -100,7 +100,11 @@ namespace AutoUpdater
             }
             else if (File.Exists(System.Windows.Forms.Application.StartupPath + "/QuickMenu(1).exe"))
             {
-                File.Move(System.Windows.Forms.Application.StartupPath + "/QuickMenu.exe", System.Windows.Forms.Application.StartupPath + "/QuickMenu(2).exe");
+                File.Delete(System.Windows.Forms.Application.StartupPath + "/QuickMenu(2).exe");
+                if (File.Exists(System.Windows.Forms.Application.StartupPath + "/QuickMenu.exe"))
+                {
+                    File.Move(System.Windows.Forms.Application.StartupPath + "/QuickMenu.exe", System.Windows.Forms.Application.StartupPath + "/QuickMenu(2).exe");
+                }
                 File.Move(System.Windows.Forms.Application.StartupPath + "/QuickMenu(1).exe", System.Windows.Forms.Application.StartupPath + "/QuickMenu.exe");
                 File.Delete(System.Windows.Forms.Application.StartupPath + "/QuickMenu(2).exe");
             }
@@ -121,9 +125,9 @@ namespace AutoUpdater
         {
             WebClient client = new WebClient();
             string versionLast = client.DownloadString("https://updates.example/QuickMenuVersion.txt");//從雲端偵測版本
-            int lastVer = Int32.Parse(versionLast.Replace(".", ""));//從雲端版本號傳給lastver
+            Version lastVer = new Version(versionLast);//從雲端版本號傳給lastver
 
-            int thisVer = Int32.Parse(System.Windows.Forms.Application.ProductVersion.Replace(".", ""));//從本地檔案讀取版本號
+            Version thisVer = new Version(System.Windows.Forms.Application.ProductVersion);//從本地檔案讀取版本號
 
             if (lastVer > thisVer)//比較兩個版本號，如果雲端大於本地，則下載
             {
@@ -138,7 +142,14 @@ namespace AutoUpdater
         public MainWindow()
         {
             InitializeComponent();
-            CheckUpdate();
+            try
+            {
+                CheckUpdate();
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show("CheckUpdate exception: " + e, "CheckUpdate Failed");
+            }
         }
     }
 }
