@@ -30,9 +30,9 @@ namespace AutoUpdater
             {
                 foreach (Process p in Process.GetProcessesByName("QuickMenu"))
                 {
-                    var StartTime2 = DateTime.Now;
+                    var startTime = DateTime.Now;
                     IntPtr hWnd = IntPtr.Zero;
-                    while (hWnd == IntPtr.Zero && (DateTime.Now - StartTime2) <= TimeSpan.FromSeconds(2))
+                    while (hWnd == IntPtr.Zero && (DateTime.Now - startTime) <= TimeSpan.FromSeconds(2))
                     {
                         try
                         {
