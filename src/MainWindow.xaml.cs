@@ -82,8 +82,8 @@ namespace AutoUpdater
         private void wc_DownloadProgressChanged(object sender, DownloadProgressChangedEventArgs e)
         {
             DownloadProgressBar.Minimum = 0;
-            DownloadProgressBar.Maximum = (int)e.TotalBytesToReceive;
-            DownloadProgressBar.Value = (int)e.BytesReceived;
+            DownloadProgressBar.Maximum = e.TotalBytesToReceive;
+            DownloadProgressBar.Value = e.BytesReceived;
             lblPercent.Content = e.ProgressPercentage.ToString() + "%";
 
         }
