@@ -113,7 +113,7 @@ namespace AutoUpdater
             {
                 MessageBox.Show("Your application is now up-to-date!\n\nThe application will now restart!", "Update Complete");
             }
-            System.Diagnostics.Process.Start("QuickMenu.exe");
+            Process.Start("QuickMenu.exe");
 
             foreach (Process p in Process.GetProcessesByName("AutoUpdater"))
             {
